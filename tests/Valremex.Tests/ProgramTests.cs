@@ -16,10 +16,10 @@ namespace Valremex.Tests
 
         static ProgramTests()
         {
-            // Mono reads MONO_REGISTRY_PATH once, so HKLM is pointed at a folder of its own before
-            // the registry is first used.
             string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs"));
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            // Mono reads MONO_REGISTRY_PATH once, so HKLM is pointed at a folder of its own before
+            // the registry is first used.
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "valremex-" + Guid.NewGuid().ToString("N")));
             Environment.SetEnvironmentVariable("VALREMEX_BROWSER_LOG", Log);
         }
