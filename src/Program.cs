@@ -74,7 +74,7 @@ namespace Valremex
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = browserExe,
-                    Arguments = "--chrome --app=https://valremex.example",
+                    Arguments = "--chrome --app=" + URL,
                     UseShellExecute = true,
                     WindowStyle = ProcessWindowStyle.Maximized,
                     CreateNoWindow = true
